@@ -125,6 +125,29 @@ internal static partial class ArcaneColumn
         }
     }
 
+    /// <summary>
+    /// Registers one copied button for its enchantment. The copy's three game delegates are Tier V's,
+    /// so they are replaced, not added to, and the button shows the enchantment's placeholder icon.
+    /// </summary>
+    private static void Prepare(
+        UpgradeButton button,
+        ArcaneId id,
+        Action<ArcaneId> onHighlight,
+        Action<ArcaneId> onClick,
+        Action<ArcaneId> onMiddleClick)
+    {
+        Buttons[id] = button;
+        button.OnHighlight = Keep(() => onHighlight(id));
+        button.OnClicked = Keep(() => onClick(id));
+        button.OnMiddleMouseButtonClicked = Keep(() => onMiddleClick(id));
+
+        // Without the game's configuration for the placeholder, Tier V's icon stays.
+        UpgradeConfiguration placeholder = GameUpgrades.Configuration(PlaceholderIcons[id]);
+        if (placeholder == null) return;
+        if (button.iconImage != null) button.iconImage.sprite = placeholder.Icon;
+        if (button.iconGlow != null) button.iconGlow.sprite = placeholder.Glow;
+    }
+
     private static void LogListeners(UpgradeTierUI tierV, UpgradeButton ours)
     {
         ModLog.StepOnce("arcane-listeners", "ArcaneColumn: reading the buttons' listeners");

@@ -229,7 +229,7 @@ internal static class ArcaneShop
         if (!GameUpgrades.CanSaveGame) { Fail(id, "the game can't save right now"); return; }
 
         var view = View(id, progress, ArcaneState.IsUnlocked(GameUpgrades.Masteries()), GameUpgrades.Gold);
-        if (view.Check != LockState.Available) { Fail(id, view.Check.ToString()); return; }
+        if (view.Check != BuyResult.Ok) { Fail(id, view.Check.ToString()); return; }
 
         ModLog.Step($"ArcaneShop: buying {id} level {view.Level + 1} for {view.Price}");
 

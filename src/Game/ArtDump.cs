@@ -166,6 +166,15 @@ internal static partial class ArtDump
         }
     }
 
+    // The transform's path below the button, "." for the button itself.
+    private static string Rel(UpgradeButton button, Transform transform)
+    {
+        var parts = new List<string>();
+        for (var cur = transform; cur != null && cur != button.transform; cur = cur.parent) parts.Add(cur.gameObject.name);
+        parts.Reverse();
+        return parts.Count == 0 ? "." : string.Join("/", parts);
+    }
+
     private static string Describe(Sprite? sprite)
     {
         if (sprite == null) return "null";

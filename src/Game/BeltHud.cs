@@ -205,7 +205,7 @@ internal static class BeltHud
         UnityEngine.UI.Image line = marker.AddComponent<UnityEngine.UI.Image>();
         line.color = Amber;
         line.raycastTarget = false;
-        ModLog.Info(FormattableString.Invariant($"BeltHud: built on {Ui.Path(bar)} (bar {bar.rect.width:0}x{bar.rect.height:0}, slot {slotSize:0}, " +
+        ModLog.Info(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"BeltHud: built on {Ui.Path(bar)} (bar {bar.rect.width:0}x{bar.rect.height:0}, slot {slotSize:0}, " +
                     $"orange zone {(_safe != null ? "on" : "off")}, end piece {(_safeEnd != null ? "on" : "off")})."));
         return true;
     }

@@ -230,12 +230,12 @@ internal static class MissionBonuses
         var flat = Core.RunBonuses.ModifierValue(bonus, calc, stat.BaseValue);
         if (flat == null)
         {
-            ModLog.Warn(FormattableString.Invariant($"MissionBonuses: can't add {bonus.Amount:0.##}{(bonus.IsPercent ? "%" : "")} " +
+            ModLog.Warn(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"MissionBonuses: can't add {bonus.Amount:0.##}{(bonus.IsPercent ? "%" : "")} " +
                         $"to {bonus.Stat} ({calc}, base {stat.BaseValue:0.###}); skipped."));
             return false;
         }
         value = flat.Value;
-        ModLog.Info(FormattableString.Invariant($"MissionBonuses: {bonus.Source}: {bonus.Stat} " +
+        ModLog.Info(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"MissionBonuses: {bonus.Source}: {bonus.Stat} " +
                     $"+{value:0.###} ({calc}); before: {PlayerAccess.CharacterValue(stats, type):0.###}"));
         return true;
     }
@@ -287,7 +287,7 @@ internal static class MissionBonuses
                     ModLog.Debug($"MissionBonuses: {spell} has no usable {bonus.Stat}; {bonus.Source} skipped for it.");
                     continue;
                 }
-                ModLog.Info(FormattableString.Invariant(
+                ModLog.Info(string.Create(System.Globalization.CultureInfo.InvariantCulture, 
                     $"MissionBonuses: {spell} {bonus.Stat} {before:0.###} -> " +
                     $"{PlayerAccess.SpellValue(stats, spell, type):0.###} ({bonus.Source}, +{amount.Value:0.###})"));
             }
@@ -328,7 +328,7 @@ internal static class MissionBonuses
         // Each step is its own call. It is not added to VerifyStats, so Verify never reads it
         // back.
         PlayerAccess.SendCharacterModifiers(new[] { (stat, amount) });
-        ModLog.Info(FormattableString.Invariant($"MissionBonuses: Prism is now +{_prism.Applied:0}% " +
+        ModLog.Info(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"MissionBonuses: Prism is now +{_prism.Applied:0}% " +
                     $"Elemental Damage ({string.Join(", ", elements)})."));
     }
 

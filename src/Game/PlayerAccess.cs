@@ -43,7 +43,7 @@ internal static class PlayerAccess
     /// <summary>True while the "no Enchantments" curse is on: the game gives no starting enchantments.</summary>
     public static bool NoEnchantmentsCurse()
     {
-        var curses = Il2Cpp.GameUpgrades.Player.GetActiveCurses();
+        var curses = GameUpgrades.Player.GetActiveCurses();
         if (curses == null) return false;
         for (var i = 0; i < curses.Count; i++)
         {

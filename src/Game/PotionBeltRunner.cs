@@ -83,8 +83,37 @@ internal static partial class PotionBeltRunner
         ModLog.Step("PotionBelt: drinking the stored potion");
         health.AddHealthFromPlayer(give.Value, health.OwnerClientId);
         BeltHud.OnDrunk(health.transform.position);
-        ModLog.Info(FormattableString.Invariant($"PotionBelt: drank the stored potion at " +
+        ModLog.Info(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"PotionBelt: drank the stored potion at " +
             $"{current:0}/{max:0} Health (+{give.Value:0})."));
+    }
+
+    /// <summary>
+    /// Adds our listeners to the game's two pickup events, once per event instance: a reallocated
+    /// event has a new pointer and is joined again, and none is joined twice.
+    /// </summary>
+    static void EnsureSubscribed()
+    {
+        var collected = Il2Cpp.LocalEvents.OnHealthPotionCollected;
+        if (collected != null && collected.Pointer != _collectedOn)
+        {
+            _onCollected ??= Il2CppInterop.Runtime.DelegateSupport.ConvertDelegate<Il2CppSystem.Action<Il2Cpp.HealthPotionCollectedEventArgs>>(
+                (Action<Il2Cpp.HealthPotionCollectedEventArgs>)OnCollected);
+            collected.OnAction = Il2CppSystem.Delegate.Combine(collected.OnAction, _onCollected)
+                .Cast<Il2CppSystem.Action<Il2Cpp.HealthPotionCollectedEventArgs>>();
+            _collectedOn = collected.Pointer;
+            ModLog.Step("PotionBelt: listening to OnHealthPotionCollected");
+        }
+
+        var pickUp = Il2Cpp.HealthPickUpEvents.OnPickUp;
+        if (pickUp != null && pickUp.Pointer != _pickUpOn)
+        {
+            _onPickUp ??= Il2CppInterop.Runtime.DelegateSupport.ConvertDelegate<Il2CppSystem.Action<Il2Cpp.HealthPickUpEventData>>(
+                (Action<Il2Cpp.HealthPickUpEventData>)OnPickUp);
+            pickUp.OnAction = Il2CppSystem.Delegate.Combine(pickUp.OnAction, _onPickUp)
+                .Cast<Il2CppSystem.Action<Il2Cpp.HealthPickUpEventData>>();
+            _pickUpOn = pickUp.Pointer;
+            ModLog.Step("PotionBelt: listening to HealthPickUpEvents.OnPickUp");
+        }
     }
 
     /// <summary>Step 1. Arms step 2 for this frame only, so a pickup nobody finishes can't linger.</summary>
@@ -120,7 +149,7 @@ internal static partial class PotionBeltRunner
 
             if (Belt.OnPotionCollected(full.Value, data.AmountOfHealth))
             {
-                ModLog.Info(FormattableString.Invariant($"PotionBelt: stored a Health Potion " +
+                ModLog.Info(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"PotionBelt: stored a Health Potion " +
                     $"(+{data.AmountOfHealth:0} Health) picked up at full Health."));
                 var player = identity.currentGameplayPlayer;
                 BeltHud.OnStored(player == null ? Vector3.zero : player.transform.position);

@@ -16,7 +16,7 @@ internal static class TestHotkeys
     /// </summary>
     private static readonly ElementType[] Elements =
     {
-        ElementType.Fire, ElementType.Acid, ElementType.Lightning, ElementType.Dark, ElementType.Grass,
+        ElementType.Fire, ElementType.Ice, ElementType.Acid, ElementType.Lightning, ElementType.Dark,
     };
 
     private static bool _keyboardRead;
