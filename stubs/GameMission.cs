@@ -271,6 +271,7 @@ public static class GameSession
         LocalEvents.OnUpgradeRefundsPerformed.Listen(_ => SaveManager.Instance.Save());
         Buyer = BuildScreen();
         Buyer.Wire();
+        Buyer.RefreshButtons();
         Buyer.Close();
     }
 

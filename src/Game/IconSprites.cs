@@ -28,7 +28,7 @@ internal static class IconSprites
             return null;
         }
         // HideAndDontSave keeps the texture and sprite from being freed by unused-asset unloading.
-        texture.name = fileName;
+        texture.name = Path.GetFileNameWithoutExtension(fileName);
         texture.hideFlags = HideFlags.HideAndDontSave;
         Sprite sprite = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f));
         sprite.name = Path.GetFileNameWithoutExtension(fileName);
