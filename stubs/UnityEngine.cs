@@ -405,7 +405,6 @@ public struct Color
     public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
 
     public static Color white => new(1, 1, 1, 1);
-    public static Color clear => new(0, 0, 0, 0);
 
     public static void RGBToHSV(Color c, out float h, out float s, out float v)
     {
@@ -627,18 +626,12 @@ public sealed class Animator : Behaviour
 
     public RuntimeAnimatorController runtimeAnimatorController { get; set; }
     public AnimatorControllerParameter[] parameters { get; set; } = Array.Empty<AnimatorControllerParameter>();
-    /// <summary>The last trigger set, for whoever shows the screen.</summary>
-    public string LastTrigger { get; private set; }
 
     public static int StringToHash(string name) => name.Aggregate(17, (h, c) => unchecked(h * 31 + c));
 
     internal override void AfterCopy() => _values = new(_values);
 
-    public void SetTrigger(int id)
-    {
-        _state = id;
-        LastTrigger = parameters.FirstOrDefault(p => p.nameHash == id)?.name ?? id.ToString();
-    }
+    public void SetTrigger(int id) => _state = id;
 
     public void SetBool(int id, bool value) => _values[id] = value ? 1 : 0;
     public bool GetBool(int id) => _values.GetValueOrDefault(id) != 0;

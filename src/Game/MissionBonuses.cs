@@ -287,7 +287,7 @@ internal static class MissionBonuses
                     ModLog.Debug($"MissionBonuses: {spell} has no usable {bonus.Stat}; {bonus.Source} skipped for it.");
                     continue;
                 }
-                ModLog.Info(string.Create(System.Globalization.CultureInfo.InvariantCulture, 
+                ModLog.Info(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"MissionBonuses: {spell} {bonus.Stat} {before:0.###} -> " +
                     $"{PlayerAccess.SpellValue(stats, spell, type):0.###} ({bonus.Source}, +{amount.Value:0.###})"));
             }
