@@ -24,12 +24,10 @@ namespace BepInEx
         {
             GUID = guid;
             Name = name;
-            Version = version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 }
 
@@ -102,7 +100,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
+            var entry = new ConfigEntry<T>(section, key, defaultValue, description);
             if (_read.TryGetValue((section, key), out string text))
             {
                 try { entry.SetSilently((T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text)); }
@@ -137,15 +135,13 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile file, string section, string key, string description)
+        protected ConfigEntryBase(string section, string key, string description)
         {
-            ConfigFile = file;
             Section = section;
             Key = key;
             Description = description;
         }
 
-        public ConfigFile ConfigFile { get; }
         public string Section { get; }
         public string Key { get; }
         public string Description { get; }
@@ -163,8 +159,8 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description)
-            : base(file, section, key, description)
+        internal ConfigEntry(string section, string key, T defaultValue, string description)
+            : base(section, key, description)
         {
             Default = defaultValue;
             Value = defaultValue;

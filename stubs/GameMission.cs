@@ -16,9 +16,9 @@ public enum StatType
     HealthPotionAmountMultiplier, DropChance, Size, FireRate,
 }
 
-public enum StatCalculationType { Flat, PercentAdd, PercentAddLogarithmic }
+public enum StatCalculationType { Flat, PercentAdd }
 
-public enum ElementType { None, Fire, Ice, Acid, Lightning, Dark, Grass }
+public enum ElementType { None, Fire, Ice, Acid, Lightning, Dark }
 
 public enum SpellType { MagicMissile, Fireball, Boulder, FrostNova, ChainLightning }
 
@@ -57,12 +57,9 @@ public sealed class Stat : Il2CppSystem.Object
     public float GetSumOfNonStartingModifiers() => Modifiers.Where(m => m is not StartingStatModifier).Sum(m => m.Value);
 
     /// <summary>Flat adds the modifiers; PercentAdd adds them as percent of the base.</summary>
-    public float GetValue() => StatCalculationType switch
-    {
-        StatCalculationType.Flat => BaseValue + GetSumOfModifiers(),
-        StatCalculationType.PercentAdd => BaseValue * (1 + GetSumOfModifiers() / 100f),
-        _ => BaseValue * (1 + MathF.Log(1 + GetSumOfModifiers() / 100f)),
-    };
+    public float GetValue() => StatCalculationType == StatCalculationType.Flat
+        ? BaseValue + GetSumOfModifiers()
+        : BaseValue * (1 + GetSumOfModifiers() / 100f);
 
     public string GetDisplayValue() => FormattableString.Invariant($"{GetValue():0.###}");
 }

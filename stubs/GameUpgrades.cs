@@ -21,9 +21,9 @@ public enum UpgradeIdentifier
     PotionBelt, Area, Revival, Wisdom,
 }
 
-public enum CurseIdentifier { DontEvenThink, GlassCannon, Famine }
+public enum CurseIdentifier { DontEvenThink }
 
-public enum LockReason { Locked, ComingSoon }
+public enum LockReason { Locked }
 
 public class SingletonPersistent<T> : MonoBehaviour where T : SingletonPersistent<T>
 {
@@ -45,7 +45,7 @@ public sealed class LocalEvent<T> : Il2CppSystem.Object
 }
 
 public sealed class UpgradeRefundsPerformedEventArgs : Il2CppSystem.Object { }
-public sealed class UpgradePerformedEventArgs : Il2CppSystem.Object { public UpgradeIdentifier Upgrade; }
+public sealed class UpgradePerformedEventArgs : Il2CppSystem.Object { }
 
 public static class LocalEvents
 {
@@ -249,7 +249,7 @@ public sealed class UpgradeManager : Il2CppSystem.Object
         if (IsMaxLevel(id) || player.GetGold() < cost) return false;
         player.RemoveGold(cost);
         _levels[id] = GetLevel(id) + 1;
-        LocalEvents.OnUpgradePerformed.Trigger(new UpgradePerformedEventArgs { Upgrade = id });
+        LocalEvents.OnUpgradePerformed.Trigger(new UpgradePerformedEventArgs());
         SaveManager.Instance.Save();
         return true;
     }

@@ -44,7 +44,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
         public int Length => Items.Length;
 
-        public T this[int index] { get => Items[index]; set => Items[index] = value; }
+        public T this[int index] => Items[index];
 
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)Items).GetEnumerator();
 

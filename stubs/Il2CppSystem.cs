@@ -15,7 +15,6 @@ namespace Il2CppSystem
         public Type(System.Type managed) => Managed = managed;
 
         public System.Type Managed { get; }
-        public string FullName => Managed.FullName;
     }
 
     /// <summary>A game delegate: an invocation list of managed delegates.</summary>

@@ -6,7 +6,7 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine;
 
-public enum HideFlags { None = 0, HideAndDontSave = 61 }
+public enum HideFlags { HideAndDontSave = 61 }
 
 public class Object : Il2CppSystem.Object
 {
@@ -356,8 +356,6 @@ public struct Vector2
 
     public static Vector2 zero => new(0, 0);
     public static Vector2 one => new(1, 1);
-
-    public override string ToString() => FormattableString.Invariant($"({x:0.##}, {y:0.##})");
 }
 
 public struct Vector3
@@ -370,7 +368,6 @@ public struct Vector3
     public static Vector3 one => new(1, 1, 1);
 
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
-    public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
     public static float Distance(Vector3 a, Vector3 b) => MathF.Sqrt((a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y) + (a.z - b.z) * (a.z - b.z));
 
@@ -380,13 +377,11 @@ public struct Vector3
 public struct Vector4
 {
     public float x, y, z, w;
-
-    public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
 }
 
 public struct Quaternion
 {
-    public float x, y, z, w;
+    public float w;
 
     public static Quaternion identity => new() { w = 1 };
 }
@@ -449,11 +444,11 @@ public static class Screen
     public static int height => 1080;
 }
 
-public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
+public enum TextureFormat { RGBA32 = 4 }
 public enum RenderTextureFormat { ARGB32 = 0 }
-public enum RenderTextureReadWrite { Default, Linear, sRGB }
-public enum TextureWrapMode { Repeat, Clamp }
-public enum FilterMode { Point, Bilinear, Trilinear }
+public enum RenderTextureReadWrite { sRGB }
+public enum TextureWrapMode { Clamp }
+public enum FilterMode { Bilinear }
 public enum SpriteMeshType { FullRect, Tight }
 
 /// <summary>A texture is a width, a height and its pixels, row 0 at the bottom.</summary>
@@ -587,7 +582,7 @@ public sealed class CanvasRenderer : Component
     public float GetAlpha() => GetComponent<UI.Graphic>()?.color.a ?? 1f;
 }
 
-public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+public enum RenderMode { ScreenSpaceOverlay }
 
 public sealed class Canvas : Behaviour
 {

@@ -14,7 +14,7 @@ namespace UnityEngine.UI
 
     public sealed class Image : Graphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple }
 
         public Sprite sprite { get; set; }
         public Type type { get; set; }
@@ -34,7 +34,7 @@ namespace UnityEngine.UI
 
     public struct Navigation
     {
-        public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
+        public enum Mode { Automatic = 3, Explicit = 4 }
 
         public Mode mode { get; set; }
         public Selectable selectOnUp { get; set; }
@@ -45,7 +45,7 @@ namespace UnityEngine.UI
 
     public sealed class Slider : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        public enum Direction { LeftToRight }
 
         public float minValue { get; set; }
         public float maxValue { get; set; } = 1f;
@@ -116,7 +116,7 @@ namespace UnityEngine.EventSystems
 {
     public sealed class PointerEventData
     {
-        public enum InputButton { Left, Right, Middle }
+        public enum InputButton { Left, Middle }
 
         public InputButton button { get; set; }
     }
