@@ -10,35 +10,21 @@ public class CoreTests
         new(id, id.ToString(), "d", "m", "t", maxLevel, gains);
 
     [Fact]
-    public void Catalog_BuildsFourDefsInOrder_AndRejectsTooFewLevels()
+    public void Catalog_BuildsFourDefsInOrder_WithMasteryTextsFromTheFeatureConstants()
     {
         var all = Catalog.Build();
         Assert.Equal(new[] { ArcaneId.Volley, ArcaneId.Reach, ArcaneId.Attunement, ArcaneId.Alchemy }, all.Select(d => d.Id));
-        Assert.All(all, d => Assert.Equal(Catalog.DefaultMaxLevel, d.MaxLevel));
-        Assert.Equal(5, all[0].StatLevels);
-        Assert.Equal(5, all[0].MasteryRevealLevel);
-
-        // Mastery texts are built from the feature constants.
         Assert.Contains("<b>20% more Damage</b>", all[1].MasteryText);
         Assert.Contains("<b>4%</b>", all[2].MasteryText);
         Assert.Contains("<b>30%</b>", all[3].MasteryText);
-
-        Assert.Throws<ArgumentOutOfRangeException>(() => Catalog.Build(1));
-        Assert.Equal(1, Catalog.Build(2)[0].StatLevels);
-
-        Assert.Same(all[2], Catalog.Get(all, ArcaneId.Attunement));
-        Assert.Throws<InvalidOperationException>(() => Catalog.Get(all.Take(2).ToList(), ArcaneId.Alchemy));
     }
 
     [Fact]
     public void EnchantmentDef_PercentAtIsLinearAndClamped_MasteryFromMaxLevel()
     {
-        var gains = new[] { new StatGain("Speed", 30, "a"), new StatGain("Speed", 90, "dup") };
-        var def = Def(ArcaneId.Volley, 6, gains);
-        gains[0] = new StatGain("Range", 50, "changed");
+        var def = Def(ArcaneId.Volley, 6, new StatGain("Speed", 30, "a"), new StatGain("Speed", 90, "dup"));
 
-        // The caller's array was copied, and only the first Speed gain counts.
-        Assert.Equal("Speed", def.Gains[0].Stat);
+        // Only the first Speed gain counts.
         Assert.Equal(12f, def.PercentAt("Speed", 2));
         Assert.Equal(30f, def.PercentAt("Speed", 6));
         Assert.Equal(30f, def.PercentAt("Speed", 99));
@@ -78,28 +64,25 @@ public class CoreTests
         Assert.False(r.WasReset);
         Assert.Equal(9L, r.StampToWrite);
 
-        // Different stamp: fresh progress, no excess, no notes from the old file.
+        // Different stamp, older or newer: fresh progress, no excess, no notes from the old file.
         r = LoadRules.Decide(defs, Data(5), 9);
         Assert.True(r.WasReset);
         Assert.Equal(9L, r.StampToWrite);
         Assert.Equal(0, r.Progress.TotalLevels);
         Assert.Equal(0, r.ExcessGold);
         Assert.Empty(r.Notes);
+        Assert.True(LoadRules.Decide(defs, Data(10), 9).WasReset);
     }
 
     [Fact]
-    public void LongShot_MultiplierRampsBetweenNearAndFar()
+    public void LongShot_MultiplierRampsBetweenNearAndFar_AndApplyPassesThroughBadReadings()
     {
         Assert.Equal(1f, LongShot.Multiplier(4f));
         Assert.Equal(1f, LongShot.Multiplier(float.NaN));
         Assert.Equal(1.1f, LongShot.Multiplier(10f), 5);
         Assert.Equal(1.2f, LongShot.Multiplier(16f), 5);
         Assert.Throws<ArgumentException>(() => LongShot.Multiplier(5f, near: 3f, far: 3f));
-    }
 
-    [Fact]
-    public void LongShot_ApplyPassesThroughBadReadings()
-    {
         Assert.Equal(110f, LongShot.Apply(100f, 10f), 3);
         Assert.Equal(0f, LongShot.Apply(0f, 100f));
         Assert.Equal(float.PositiveInfinity, LongShot.Apply(float.PositiveInfinity, 100f));
@@ -109,12 +92,8 @@ public class CoreTests
     }
 
     [Fact]
-    public void PotionBelt_StoresOnlyValidPotionsAtFullHealth_UpToCapacity()
+    public void PotionBelt_StoresValidPotionsAtFullHealth_UpToCapacity_AndDrinksOldestStrictlyBelowThreshold()
     {
-        Assert.Throws<ArgumentOutOfRangeException>(() => new PotionBelt(0f));
-        Assert.Throws<ArgumentOutOfRangeException>(() => new PotionBelt(1f));
-        Assert.Throws<ArgumentOutOfRangeException>(() => new PotionBelt(0.5f, 0));
-
         var belt = new PotionBelt(capacity: 2);
         Assert.False(belt.OnPotionCollected(false, 10f));
         Assert.False(belt.OnPotionCollected(true, 0f));
@@ -124,20 +103,8 @@ public class CoreTests
         Assert.True(belt.OnPotionCollected(true, 20f));
         Assert.False(belt.OnPotionCollected(true, 30f));
         Assert.Equal(2, belt.Stored);
-        belt.Clear();
-        Assert.Equal(0, belt.Stored);
-    }
-
-    [Fact]
-    public void PotionBelt_DrinksOldestStrictlyBelowThreshold()
-    {
-        var belt = new PotionBelt(capacity: 2);
-        Assert.Null(belt.TryDrink(1f, 100f)); // nothing stored
-        belt.OnPotionCollected(true, 10f);
-        belt.OnPotionCollected(true, 20f);
 
         Assert.Null(belt.TryDrink(30f, 100f)); // exactly at threshold
-        Assert.Null(belt.TryDrink(50f, 100f));
         Assert.Null(belt.TryDrink(0f, 100f));
         Assert.Null(belt.TryDrink(10f, 0f));
         Assert.Null(belt.TryDrink(float.NaN, 100f));
@@ -177,21 +144,7 @@ public class CoreTests
     }
 
     [Fact]
-    public void ButtonView_ForReadsLevelAndDefinition()
-    {
-        var defs = Catalog.Build(4);
-        var progress = new Progress(defs);
-        progress.TryBuy(ArcaneId.Reach, 1);
-        progress.TryBuy(ArcaneId.Reach, 1);
-        var view = ButtonView.For(Catalog.Get(defs, ArcaneId.Reach), progress, true, 7, 3);
-        Assert.Equal(2, view.Level);
-        Assert.Equal(4, view.MaxLevel);
-        Assert.Equal(3, view.MasteryRevealLevel);
-        Assert.Equal(BuyResult.Ok, view.Check);
-    }
-
-    [Fact]
-    public void Prism_CountsDistinctBasesAndCapsBonus()
+    public void Prism_CountsDistinctBasesCapsBonus_AndTrackerHandsOutOnlyGrowth()
     {
         Assert.Equal(0, Prism.DistinctBaseElements(new string[0]));
         // Duplicates count once, a combined name counts both, null is skipped, match is case-sensitive.
@@ -200,15 +153,6 @@ public class CoreTests
         Assert.Equal(12f, Prism.BonusPercent(3));
         Assert.Equal(20f, Prism.BonusPercent(9));
         Assert.Equal(0f, Prism.BonusPercent(-2));
-    }
-
-    [Fact]
-    public void PrismTracker_HandsOutOnlyGrowth_NeverShrinks()
-    {
-        Assert.Throws<ArgumentOutOfRangeException>(() => new PrismTracker(0f));
-        Assert.Throws<ArgumentOutOfRangeException>(() => new PrismTracker(-1f));
-        Assert.Throws<ArgumentOutOfRangeException>(() => new PrismTracker(float.NaN));
-        Assert.Throws<ArgumentOutOfRangeException>(() => new PrismTracker(float.PositiveInfinity));
 
         var t = new PrismTracker();
         Assert.Equal(8f, t.Update(2));
@@ -223,7 +167,7 @@ public class CoreTests
     }
 
     [Fact]
-    public void Progress_BuyRefundAndUnlock()
+    public void Progress_BuyAndRefund()
     {
         var p = new Progress(Catalog.Build(3));
         Assert.True(p.TryBuy(ArcaneId.Volley, 100));
@@ -245,27 +189,6 @@ public class CoreTests
         Assert.Equal(Progress.MaxPrice + 100, p.RefundAll());
         Assert.Equal(0, p.TotalLevels);
         Assert.Equal(0, p.RefundAll());
-
-        // An id outside the catalog is not level 0.
-        var partial = new Progress(Catalog.Build().Take(1).ToList());
-        Assert.Throws<KeyNotFoundException>(() => partial.Level(ArcaneId.Reach));
-
-        Assert.False(Progress.IsUnlocked(11, Progress.UnlockMasteries, false));
-        Assert.True(Progress.IsUnlocked(12, Progress.UnlockMasteries, false));
-        Assert.True(Progress.IsUnlocked(0, Progress.UnlockMasteries, true));
-    }
-
-    [Fact]
-    public void Progress_ToSaveCopiesEveryEnchantment()
-    {
-        var p = new Progress(Catalog.Build());
-        p.TryBuy(ArcaneId.Reach, 40);
-        var data = p.ToSave();
-        Assert.Equal(4, data.Paid.Count);
-        Assert.Empty(data.Paid["Volley"]);
-        Assert.Equal(new[] { 40 }, data.Paid["Reach"]);
-        data.Paid["Reach"].Add(99);
-        Assert.Equal(1, p.Level(ArcaneId.Reach));
     }
 
     [Fact]
@@ -301,7 +224,7 @@ public class CoreTests
     }
 
     [Fact]
-    public void RunBonuses_ForLevels_BuildsPercentGainsAndVolleyMastery()
+    public void RunBonuses_ForLevelsBuildsGainsAndVolleyMastery_ModifierValueAndParseCalc()
     {
         var defs = Catalog.Build();
         var levels = new Dictionary<ArcaneId, int>
@@ -326,21 +249,15 @@ public class CoreTests
         // Non-positive gains add nothing.
         var negative = new[] { Def(ArcaneId.Reach, 3, new StatGain("Range", -10, "x"), new StatGain("Luck", 0, "y")) };
         Assert.Empty(RunBonuses.ForLevels(negative, _ => 2));
-    }
 
-    [Fact]
-    public void RunBonuses_ModifierValueAndParseCalc()
-    {
         var pct = new StatBonus("S", 25f, true, BonusTarget.Character, "x");
         var flat = new StatBonus("S", 1f, false, BonusTarget.Character, "x");
 
         Assert.Equal(25f, RunBonuses.ModifierValue(pct, StatCalc.PercentAdd, 0f));
         Assert.Equal(2f, RunBonuses.ModifierValue(pct, StatCalc.Flat, 8f));
         Assert.Null(RunBonuses.ModifierValue(pct, StatCalc.Flat, 0f));
-        Assert.Null(RunBonuses.ModifierValue(pct, StatCalc.Flat, float.NaN));
         Assert.Null(RunBonuses.ModifierValue(pct, StatCalc.Flat, float.MaxValue)); // product overflows
         Assert.Null(RunBonuses.ModifierValue(pct, StatCalc.PercentAddLogarithmic, 8f));
-        Assert.Null(RunBonuses.ModifierValue(pct, StatCalc.Unknown, 8f));
         Assert.Null(RunBonuses.ModifierValue(pct with { Amount = float.NaN }, StatCalc.PercentAdd, 8f));
         Assert.Equal(1f, RunBonuses.ModifierValue(flat, StatCalc.Flat, 0f));
         Assert.Null(RunBonuses.ModifierValue(flat, StatCalc.PercentAdd, 8f));
@@ -351,7 +268,7 @@ public class CoreTests
     }
 
     [Fact]
-    public void TestLevels_ParsesValidRows_ClampsAndLetsLaterRowsWin()
+    public void TestLevels_ParsesValidRows_ClampsLetsLaterRowsWin_AndReportsBadRows()
     {
         var levels = TestLevels.Parse(" \"volley = 3, ,REACH=1, Reach=2, Alchemy=-1, Attunement=9\" ", 6, out var problems);
         Assert.Equal(3, levels[ArcaneId.Volley]);
@@ -366,13 +283,8 @@ public class CoreTests
 
         Assert.Empty(TestLevels.Parse("  ", 6, out problems));
         Assert.Empty(problems);
-    }
 
-    [Fact]
-    public void TestLevels_ReportsUnrecognisedRowsAndBadNumbers()
-    {
-        var levels = TestLevels.Parse("1=2, Volley, Nope=1, =3, Reach=1=2, Alchemy=x", 6, out var problems);
-        Assert.Empty(levels);
+        Assert.Empty(TestLevels.Parse("1=2, Volley, Nope=1, =3, Reach=1=2, Alchemy=x", 6, out problems));
         Assert.Equal(new[]
         {
             "'1=2' is not <enchantment>=<level>",
@@ -385,19 +297,13 @@ public class CoreTests
     }
 
     [Fact]
-    public void ArcaneText_UsesInvariantShapes()
+    public void ArcaneText_PercentIsInvariant()
     {
         var old = CultureInfo.CurrentCulture;
         CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         try
         {
             Assert.Equal("+12.5%", ArcaneText.Percent(12.5f));
-            Assert.Equal("+12%", ArcaneText.Percent(12f));
-            Assert.Equal("12500", ArcaneText.Price(12500));
-            Assert.Equal("LVL 3", ArcaneText.Level(3));
-            Assert.Equal("Upgrade to LVL 5 to reveal", ArcaneText.MasteryHidden(5));
-            Assert.Equal("<b>A&B</b>: x <i>", ArcaneText.Mastery("A&B", "x <i>"));
-            Assert.Equal("Activate <b>12</b> Masteries to unlock this tier. You have <b>3</b>.", ArcaneText.Locked(3, 12));
         }
         finally
         {

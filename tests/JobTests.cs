@@ -37,12 +37,14 @@ public class JobTests
     [Fact]
     public void Hover_ShowsDetailsWithTheLockLine()
     {
-        using var host = new HostRun().Game(300, ElevenMasteries);
-        string output = host.Run("open", "wait 1", "hover 6 1", "show", "quit");
-        Assert.Contains("Tier 6: icon_Volley 0/6 too expensive locked", output);
-        Assert.Contains("Details: Volley | LVL 0\n  Activate <b>12</b> Masteries to unlock this tier. You have <b>11</b>.", output);
-        Assert.Contains("  Projectile Speed: +0% -> +6%\n  Mastery: Upgrade to LVL 5 to reveal", output);
-        Assert.Contains("  Price: 598 (can't afford", output);
+        using var host = new HostRun().Game(300, ElevenMasteries).Arcane("Reach=5");
+        string[] shows = host.Run("open", "wait 1", "hover 6 1", "show", "hover 6 2", "show", "quit").Split("> show");
+        Assert.Contains("Tier 6: icon_Volley 0/6 too expensive locked", shows[1]);
+        Assert.Contains("Details: Volley | LVL 0\n  Activate <b>12</b> Masteries to unlock this tier. You have <b>11</b>.", shows[1]);
+        Assert.Contains("  Projectile Speed: +0% -> +6%\n  Mastery: Upgrade to LVL 5 to reveal", shows[1]);
+        Assert.Contains("  Price: 616 (can't afford", shows[1]);
+        Assert.Contains("Details: Reach | LVL 5", shows[2]);
+        Assert.Contains("  Mastery: <b>Long Shot</b>: You deal up to <b>20% more Damage</b> the farther away an enemy is. (opacity 1)", shows[2]);
     }
 
     [Fact]
@@ -87,11 +89,12 @@ public class JobTests
     [Fact]
     public void GameRefundAll_AlsoRefundsTheSixthTier()
     {
-        using var host = new HostRun().Game(0).Arcane("Alchemy=1", 619);
+        using var host = new HostRun().Game(100, "\"Vitality\": 1").Arcane("Alchemy=1", 619);
         host.Run("open", "wait 1", "refundall", "wait 2", "quit");
         Assert.Contains("ArcaneShop: Refund All gave back 619 gold for 1 sixth-tier level(s)", host.Log);
         Assert.Contains("\"Alchemy\": []", File.ReadAllText(host.SavePath));
-        Assert.DoesNotContain("\"Gold\": 0,", host.GameSave);
+        // 100 it had, 50 the game gives back for Vitality's first level, 619 for the sixth tier's.
+        Assert.Contains("\"Gold\": 769,", host.GameSave);
     }
 
     [Fact]
@@ -204,11 +207,13 @@ public class JobTests
     [Fact]
     public void TestHotkeys_InfuseDropAndWriteReports()
     {
-        using var host = new HostRun().Game(0).Config("[Debug]", "TestHotkeys = true");
-        string output = host.Run("mission", "wait 6", "keys ctrl+8", "keys ctrl+9", "keys ctrl+7", "keys ctrl+6", "stats", "quit");
+        using var host = new HostRun().Game(0).Config("[Debug]", "TestHotkeys = true", "TestLevels = Alchemy=6");
+        string output = host.Run("mission", "wait 6", "potion", "keys ctrl+8", "keys ctrl+9", "keys ctrl+7", "keys ctrl+6", "stats", "quit");
         Assert.Contains("TestHotkeys: infused MagicMissile with Fire.", output);
         Assert.Contains("Game: HealthPotion dropped at ", output);
-        Assert.Contains("ARC_PotionSlot", File.ReadAllText(Path.Combine(host.ArtFolder, "hud.txt")));
+        string hud = File.ReadAllText(Path.Combine(host.ArtFolder, "hud.txt"));
+        Assert.Contains("== ARC_PotionSlot: Mission/HUD/PlayerHealthDisplay/HealthBar/ARC_PotionSlot active=True", hud);
+        Assert.Contains("image enabled=True sprite 'belt_bottle'", hud);
         Assert.Contains("MagicMissile", File.ReadAllText(Path.Combine(host.ArtFolder, "spells.txt")));
     }
 

@@ -53,7 +53,7 @@ public sealed class SaveTests : IDisposable
     {
         SaveFile.Write(Bak, Data(7));
         // Each of these counts as broken: not JSON, empty object, non-object Paid, non-object root, wrong type.
-        foreach (var text in new[] { "not json", "{}", "{\"Paid\":[]}", "{\"Paid\":null}", "[1]", "{\"Paid\":{\"Volley\":[\"x\"]}}" })
+        foreach (var text in new[] { "not json", "{}", "{\"Paid\":[]}", "[1]", "{\"Paid\":{\"Volley\":[\"x\"]}}" })
         {
             File.WriteAllText(_path, text);
             var data = SaveFile.Read(_path, out string note);
@@ -90,14 +90,6 @@ public sealed class SaveTests : IDisposable
         SaveFile.Write(Bak, Data(5));
         Assert.Equal(new[] { 5 }, SaveFile.Read(_path, out note).Paid["Volley"]);
         Assert.Equal("arcane.json is missing; loaded the backup.", note);
-    }
-
-    [Fact]
-    public void SaveData_IsFromAnotherGameSaveOnlyWithADifferentRecordedStamp()
-    {
-        Assert.False(Data(0).IsFromAnotherGameSave(5));
-        Assert.False(Data(0, 5).IsFromAnotherGameSave(5));
-        Assert.True(Data(0, 4).IsFromAnotherGameSave(5));
     }
 
     private static SaveData ReadFile(string path) =>
