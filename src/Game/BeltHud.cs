@@ -18,6 +18,7 @@ internal static class BeltHud
     private static bool _failed;
     private static FMODUnity.EventReference _storeSound, _drinkSound;
     private static bool _haveSounds;
+    private static readonly List<UnityEngine.Object> _recoloured = new();
 
     public static void Update(float now)
     {
@@ -145,6 +146,8 @@ internal static class BeltHud
         if (bar == null) return false;
 
         ModLog.Step("BeltHud: building the potion slot, marker and safe zone");
+        foreach (UnityEngine.Object old in _recoloured) UnityEngine.Object.Destroy(old);
+        _recoloured.Clear();
         // The slot is a square 1.25 bar heights wide but never under 32, so a 20-high bar gives 32
         // and a 40-high bar gives 50.
         float slotSize = Mathf.Max(bar.rect.height * 1.25f, 32f);
@@ -267,13 +270,15 @@ internal static class BeltHud
             read.wrapMode = TextureWrapMode.Clamp;
             read.filterMode = original.filterMode;
             // HideAndDontSave keeps the texture from being saved or freed by unused-asset
-            // unloading.
+            // unloading, so the next Build destroys it and its sprite.
             read.hideFlags = HideFlags.HideAndDontSave;
             // Keeping the border lets a sliced image stretch the copy the same way as the source.
             Sprite? made = Sprite.Create(read, new Rect(0, 0, w, h), new Vector2(0.5f, 0.5f),
                 sprite.pixelsPerUnit, 0, SpriteMeshType.FullRect, sprite.border);
             made.name = "ARC_" + sprite.name;
             made.hideFlags = HideFlags.HideAndDontSave;
+            _recoloured.Add(read);
+            _recoloured.Add(made);
             return made;
         }
         catch (Exception e)
