@@ -11,7 +11,7 @@ namespace SpellBrigadeArcane.Game;
 /// Draws the sixth tier next to Tier V. It is a copy of Tier V's column without its UpgradeTierUI, whose
 /// buttons are wired to the sixth tier's enchantments.
 /// </summary>
-internal static partial class ArcaneColumn
+internal static class ArcaneColumn
 {
     /// <summary>
     /// Found by this name under Tier V's parent to remove a column left by an earlier build.

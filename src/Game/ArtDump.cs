@@ -11,7 +11,7 @@ namespace SpellBrigadeArcane.Game;
 // canvas-group alphas and the animator that drives the button. A report is written a moment after the shop menu
 // opens, at most once per opening and at most three times in all. The first report also lists every enchantment's
 // icon and glow and saves every texture behind them and the buttons as a PNG beside the reports.
-internal static partial class ArtDump
+internal static class ArtDump
 {
     private const float OpenDelay = 1.5f; // give the animator time to settle on its current state
     private const int MaxReports = 3;

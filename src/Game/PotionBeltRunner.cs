@@ -17,7 +17,7 @@ namespace SpellBrigadeArcane.Game;
 ///   2. HealthPickUpEvents.OnPickUp(data): the healing itself, which the game only applies
 ///      where data.PickedUpByClientId is the local client, so taking the potion is ours.
 /// </summary>
-internal static partial class PotionBeltRunner
+internal static class PotionBeltRunner
 {
     /// <summary>
     /// Health is checked ten times a second while a potion is stored.
