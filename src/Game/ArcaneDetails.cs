@@ -31,7 +31,7 @@ internal static class ArcaneDetails
         if (description != null)
             description.text = view.Unlocked
                 ? def.Description
-                : ArcaneText.Locked(masteries, 12) + "\n" + def.Description;
+                : ArcaneText.Locked(masteries, Progress.UnlockMasteries) + "\n" + def.Description;
 
         ShowStats(details, def, view);
 

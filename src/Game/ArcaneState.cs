@@ -26,7 +26,7 @@ internal static class ArcaneState
     public static EnchantmentDef Def(ArcaneId id) => Catalog.Get(Defs, id);
 
     /// <summary>Whether the sixth tier is unlocked for this many masteries.</summary>
-    public static bool IsUnlocked(int masteries) => Progress.IsUnlocked(masteries, 12, ModConfig.UnlockRow.Value);
+    public static bool IsUnlocked(int masteries) => Progress.IsUnlocked(masteries, Progress.UnlockMasteries, ModConfig.UnlockRow.Value);
 
     /// <summary>Formats a save stamp for the log as the date followed by the raw ticks.</summary>
     private static string AsDate(long? ticks)
@@ -240,5 +240,5 @@ internal static class ArcaneState
     private static float _nextFlush;
 
     /// <summary>The sixth tier's enchantments.</summary>
-    public static readonly IReadOnlyList<EnchantmentDef> Defs = Catalog.Build(6);
+    public static readonly IReadOnlyList<EnchantmentDef> Defs = Catalog.Build(Catalog.DefaultMaxLevel);
 }

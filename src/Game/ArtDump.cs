@@ -106,7 +106,7 @@ internal static class ArtDump
         if (unowned != null) DescribeButton("game button, not Mastered", unowned, lines, dumpTextures: number == 1);
 
         // Our own column of buttons, next to the game's tiers.
-        var ours = buyer.tiers[buyer.tiers.Count - 1]?.transform.parent?.Find("ARC_Upgrade_Tier_6");
+        var ours = buyer.tiers[buyer.tiers.Count - 1]?.transform.parent?.Find(ArcaneColumn.ColumnName);
         if (ours != null)
         {
             foreach (var button in ours.GetComponentsInChildren<UpgradeButton>(true))

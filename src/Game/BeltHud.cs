@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using Core = SpellBrigadeArcane.Core;
 
 namespace SpellBrigadeArcane.Game;
 
@@ -62,8 +63,8 @@ internal static class BeltHud
         // 200 it is 60/200 = 0.3, and with min 50 and max 150 it clamps to 0. An empty range falls
         // back to 0.3.
         float safeNorm = span > 0
-            ? Mathf.Clamp01((0.3f * _bar.maxValue - _bar.minValue) / span)
-            : 0.3f;
+            ? Mathf.Clamp01((Core.PotionBelt.DefaultThreshold * _bar.maxValue - _bar.minValue) / span)
+            : Core.PotionBelt.DefaultThreshold;
         float normal = _bar.normalizedValue;
         // The marker and zone are placed by x anchors, so they are shown only on bars that fill
         // left to right.

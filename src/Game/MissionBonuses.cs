@@ -145,7 +145,7 @@ internal static class MissionBonuses
         // The Prism tracker exists only with the Attunement mastery; without it, UpdatePrism does
         // nothing.
         _prism = ArcaneState.Def(Core.ArcaneId.Attunement).HasMastery(levelOf(Core.ArcaneId.Attunement))
-            ? new Core.PrismTracker(4f) : null;
+            ? new Core.PrismTracker(Core.Prism.DefaultPercentPerElement) : null;
         PotionBeltActive = ArcaneState.Def(Core.ArcaneId.Alchemy).HasMastery(levelOf(Core.ArcaneId.Alchemy));
         LongShotActive = ArcaneState.Def(Core.ArcaneId.Reach).HasMastery(levelOf(Core.ArcaneId.Reach));
 
@@ -180,7 +180,7 @@ internal static class MissionBonuses
     static Func<Core.ArcaneId, int> LevelSource()
     {
         var raw = ModConfig.TestLevelOverride.Value;
-        var spec = Core.TestLevels.Parse(raw, 6, out var invalid);
+        var spec = Core.TestLevels.Parse(raw, Core.Catalog.DefaultMaxLevel, out var invalid);
         foreach (var message in invalid) ModLog.Warn("MissionBonuses: [Debug] TestLevels " + message);
 
         if (spec.Count > 0)

@@ -24,7 +24,7 @@ internal static class PotionBeltRunner
     /// </summary>
     const float Interval = 0.1f;
 
-    static readonly PotionBelt Belt = new(0.3f, 1);
+    static readonly PotionBelt Belt = new(PotionBelt.DefaultThreshold, 1);
 
     static Il2CppSystem.Action<Il2Cpp.HealthPotionCollectedEventArgs>? _onCollected;
     static Il2CppSystem.Action<Il2Cpp.HealthPickUpEventData>? _onPickUp;

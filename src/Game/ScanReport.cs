@@ -43,7 +43,7 @@ internal static class ScanReport
                 // The previous run's dump is kept as .prev.txt and overwrites the one before it.
                 if (File.Exists(FilePath))
                     File.Copy(FilePath, Path.Combine(Paths.BepInExRootPath, "SpellBrigadeArcane-scan.prev.txt"), true);
-                File.WriteAllText(FilePath, $"SpellBrigadeArcane 0.5.1 scan, " +
+                File.WriteAllText(FilePath, $"{Plugin.Name} {Plugin.Version} scan, " +
                                             $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}{Environment.NewLine}");
                 _started = true;
             }
