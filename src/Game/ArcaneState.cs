@@ -63,7 +63,6 @@ internal static class ArcaneState
         ModLog.StepOnce("arcane-load", "ArcaneState: first load of " + SavePath);
         SaveData data;
         long gameStamp;
-        LoadResult outcome;
         try
         {
             data = SaveFile.Read(SavePath, out string? missing);
@@ -91,7 +90,7 @@ internal static class ArcaneState
             return false;
         }
 
-        outcome = LoadRules.Decide(Defs, data, gameStamp);
+        LoadResult outcome = LoadRules.Decide(Defs, data, gameStamp);
         foreach (string note in outcome.Notes) ModLog.WarnOnce("arcane-note-" + note, "ArcaneState: " + note);
 
         if (outcome.WasReset)

@@ -30,10 +30,9 @@ internal static class TestHotkeys
         }
 
         // Logged once only, on the first frame the option is on.
-        var firstRead = !_keyboardRead;
-        _keyboardRead = true;
-        if (firstRead)
+        if (!_keyboardRead)
         {
+            _keyboardRead = true;
             ModLog.Step("TestHotkeys: first Keyboard.current read");
         }
 
