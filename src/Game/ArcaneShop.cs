@@ -116,12 +116,12 @@ internal static class ArcaneShop
     {
         try
         {
-            var p = ArcaneState.Current;
-            if (p == null) return;
+            var progress = ArcaneState.Current;
+            if (progress == null) return;
             int masteries = GameUpgrades.Masteries();
             var prices = new System.Collections.Generic.List<string>();
             foreach (ArcaneId id in System.Enum.GetValues(typeof(ArcaneId)))
-                prices.Add($"{id} {GameUpgrades.Price(p.Level(id), p.TotalLevels)}");
+                prices.Add($"{id} {GameUpgrades.Price(progress.Level(id), progress.TotalLevels)}");
             ModLog.Info($"ArcaneShop: screen opened: {masteries} Mastery/Masteries, unlocked={ArcaneState.IsUnlocked(masteries)}, gold {GameUpgrades.Gold}, game levels bought {GameUpgrades.TotalBought}, next prices: {string.Join(", ", prices)}");
         }
         catch (System.Exception ex) { ModLog.Warn("ArcaneShop: could not log the opened screen: " + ex.Message); }
@@ -161,14 +161,14 @@ internal static class ArcaneShop
 
     private static void Refresh()
     {
-        var p = ArcaneState.Current;
-        if (p == null) return;
+        var progress = ArcaneState.Current;
+        if (progress == null) return;
         ModLog.StepOnce("shop-refresh", "ArcaneShop: first refresh");
 
         bool unlocked = ArcaneState.IsUnlocked(GameUpgrades.Masteries());
         int gold = GameUpgrades.Gold;
         foreach (ArcaneId id in System.Enum.GetValues(typeof(ArcaneId)))
-            ArcaneColumn.Show(id, View(id, p, unlocked, gold));
+            ArcaneColumn.Show(id, View(id, progress, unlocked, gold));
     }
 
     // ----- hover / details / buy / refund --------------------------------------------
@@ -181,12 +181,12 @@ internal static class ArcaneShop
             if (_buyer != null && button != null)
                 _buyer.currentHighlightedUpgradeButton = button; // the screen treats it as the hovered button
 
-            var p = ArcaneState.Current;
+            var progress = ArcaneState.Current;
             var details = _buyer?.upgradeDetailsUI;
-            if (p == null || details == null) return;
+            if (progress == null || details == null) return;
 
             int masteries = GameUpgrades.Masteries();
-            var view = View(id, p, ArcaneState.IsUnlocked(masteries), GameUpgrades.Gold);
+            var view = View(id, progress, ArcaneState.IsUnlocked(masteries), GameUpgrades.Gold);
             ArcaneDetails.Show(details, ArcaneState.Def(id), view, masteries);
         }
         catch (System.Exception ex) { ModLog.Error($"ArcaneShop: showing {id} failed: {ex}"); }

@@ -65,12 +65,12 @@ internal static class BeltHud
         float safeNorm = span > 0
             ? Mathf.Clamp01((Core.PotionBelt.DefaultThreshold * _bar.maxValue - _bar.minValue) / span)
             : Core.PotionBelt.DefaultThreshold;
-        float normal = _bar.normalizedValue;
+        float normalized = _bar.normalizedValue;
         // The marker and zone are placed by x anchors, so they are shown only on bars that fill
         // left to right.
         bool rising = _bar.direction == UnityEngine.UI.Slider.Direction.LeftToRight;
         _marker!.gameObject.SetActive(filled && rising);
-        bool safe = filled && rising && _safe != null && _fill != null && normal > safeNorm;
+        bool safe = filled && rising && _safe != null && _fill != null && normalized > safeNorm;
         if (_safe != null) _safe.gameObject.SetActive(safe);
         if (!filled || !rising || _fill == null) return;
 
@@ -84,7 +84,7 @@ internal static class BeltHud
         _safe!.anchorMin = new Vector2(safeNorm, _fill.anchorMin.y);
         // The zone runs from the trigger point up to the current health and is shown only while
         // health is above that point.
-        _safe.anchorMax = new Vector2(normal, _fill.anchorMax.y);
+        _safe.anchorMax = new Vector2(normalized, _fill.anchorMax.y);
         _safe.offsetMin = new Vector2(end, _fill.offsetMin.y);
         _safe.offsetMax = new Vector2(end, _fill.offsetMax.y);
         // The end piece follows the bar's own right cap and is visible only when the cap is.

@@ -310,18 +310,18 @@ internal static class MissionBonuses
         // among them.
         for (var i = 0; i < spells.Count; i++) elements.Add(stats.GetElement(spells[i]).ToString());
         var distinct = Core.Prism.DistinctBaseElements(elements);
-        var top = _prism.Update(distinct);
+        var topUp = _prism.Update(distinct);
         // A result of zero or less means there is no new step to send this tick.
-        if (top <= 0f) return;
+        if (topUp <= 0f) return;
 
         ModLog.StepOnce("bonus-prism", "MissionBonuses: first Prism top-up");
         // The Prism step goes through the same conversion as the starting character bonuses, as a
         // percentage of ElementStrengthMultiplier.
-        var bonus = new Core.StatBonus("ElementStrengthMultiplier", top, IsPercent: true,
+        var bonus = new Core.StatBonus("ElementStrengthMultiplier", topUp, IsPercent: true,
             Core.BonusTarget.Character, $"Prism ({distinct} element(s))");
         if (!TryCharacterModifier(stats, bonus, out var stat, out var amount))
         {
-            ModLog.Warn(FormattableString.Invariant($"MissionBonuses: this Prism step ({top:0.##}%) could not be given this mission."));
+            ModLog.Warn(FormattableString.Invariant($"MissionBonuses: this Prism step ({topUp:0.##}%) could not be given this mission."));
             return;
         }
 
