@@ -6,10 +6,10 @@ using Core = SpellBrigadeArcane.Core;
 namespace SpellBrigadeArcane.Game;
 
 /// <summary>
-/// This mission's bonuses from the sixth attunement tier: bonuses that don't need per-hit
+/// This mission's bonuses from the sixth tier: bonuses that don't need per-hit
 /// math, given once when the run starts.
 ///
-/// Character modifiers (Max Health, Mana Regen) go to the game's real add-modifier RPC,
+/// Character modifiers (Potion Healing, Potion Drop Chance, Elemental Damage) go to the game's real add-modifier RPC,
 /// SERVER_AddStartingStatModifiers. Spell modifiers are added straight to the owner's
 /// SpellAttributes, exactly as AddStartingStatModifiers does for each eligible spell when
 /// the run starts, only doing it shortly after the run starts, once the spells exist.
@@ -70,7 +70,7 @@ internal static class MissionBonuses
     public static bool PotionBeltActive { get; private set; }
 
     /// <summary>Long Shot: the Reach mastery
-    /// (elemental projectiles travel a quarter further, with no change at the default speed).</summary>
+    /// (up to 20% more damage the farther the enemy, through LongShotHook).</summary>
     public static bool LongShotActive { get; private set; }
 
     public static void Tick(float now)

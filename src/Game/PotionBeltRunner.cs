@@ -6,8 +6,8 @@ using Core = SpellBrigadeArcane.Core;
 namespace SpellBrigadeArcane.Game;
 
 /// <summary>
-/// Alchemy's Potion Belt (the 5th level). A Health Potion picked up at full Health is held in
-/// the HUD instead of used, and put back the moment the wizard has taken damage.
+/// Alchemy's Potion Belt (its Mastery, level 6). A Health Potion picked up at full Health is held in
+/// the HUD instead of used, and drunk once the wizard's Health drops below 30%.
 ///
 /// The ordering lives in Core.PotionBelt. Two of the game's events make up a pickup, raised in
 /// this order by whoever is AT THE POTION (a potion can be picked off the ground by a
